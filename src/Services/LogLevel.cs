@@ -1,0 +1,9 @@
+namespace BatchPrinter.Services;
+
+public enum LogLevel
+{
+    Debug,
+    Info,
+    Warning,
+    Error
+}

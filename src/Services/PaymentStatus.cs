@@ -1,0 +1,9 @@
+namespace BatchPrinter.Services;
+
+public enum PaymentStatus
+{
+    Pending,
+    Success,
+    Failed,
+    Cancelled
+}
