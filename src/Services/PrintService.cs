@@ -1629,6 +1629,8 @@ public class PrintService
                         // The line index lives in this copy's scope, so every copy starts again
                         // from the first line.
                         int currentLineIndex = 0;
+                        // Where the current line goes on when a page filled in the middle of it.
+                        int currentCharIndex = 0;
                         var font = new Font("Courier New", 10);
                         float lineHeight = font.GetHeight();
                         float margin = 50;
@@ -1658,24 +1660,26 @@ public class PrintService
                                 var line = lines[currentLineIndex];
                                 
                                 // 如果行太长，需要换行
-                                if (graphics.MeasureString(line, font, (int)printableArea.Width).Width > printableArea.Width)
+                                if (graphics.MeasureString(line, font).Width > printableArea.Width)
                                 {
-                                    // 简单处理：按固定字符数拆分超长行
-                                    var maxChars = (int)(printableArea.Width / (font.Size * 0.6f));
-                                    int charIndex = 0;
-                                    while (charIndex < line.Length)
+                                    // 简单处理：按固定字符数拆分超长行（字符宽按 0.6 倍字号的磅值，换算为 1/100 英寸）
+                                    var maxChars = (int)(printableArea.Width / (font.Size * 0.6f * 100 / 72));
+                                    while (currentCharIndex < line.Length)
                                     {
-                                        int chunkSize = Math.Min(maxChars, line.Length - charIndex);
-                                        var chunk = line.Substring(charIndex, chunkSize);
+                                        int chunkSize = Math.Min(maxChars, line.Length - currentCharIndex);
+                                        var chunk = line.Substring(currentCharIndex, chunkSize);
                                         graphics.DrawString(chunk, font, Brushes.Black, printableArea.Left, y);
                                         y += lineHeight;
                                         linesOnThisPage++;
-                                        charIndex += chunkSize;
+                                        currentCharIndex += chunkSize;
                                         // Stops filling once the page's row budget is used.
-                                        // currentLineIndex still advances past this source line
-                                        // afterwards.
                                         if (linesOnThisPage >= linesPerPage) break;
                                     }
+
+                                    // The page filled in the middle of this line: the next page
+                                    // goes on with the rest of it.
+                                    if (currentCharIndex < line.Length) break;
+                                    currentCharIndex = 0;
                                 }
                                 else
                                 {

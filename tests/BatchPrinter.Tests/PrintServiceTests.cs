@@ -65,6 +65,57 @@ public class PrintServiceTests : IDisposable
     }
 
     /// <summary>
+    /// A4's printable width (8.27 in less the two 0.5 in margins) holds 87 characters of 10-pt
+    /// Courier, 6 pt each.
+    /// </summary>
+    private const int CharsPerRow = 87;
+
+    /// <summary>
+    /// Lines wider than the page wrap onto the next rows, and a line that the page break cuts goes
+    /// on at the top of the next page. On this machine libgdiplus draws text a third larger and
+    /// places it in points rather than hundredths of an inch, so only about 68 characters of each
+    /// row and 49 rows of each page reach the paper. The lines are therefore made of numbered
+    /// pieces: the visible start of each row tells where in its line the row begins.
+    /// </summary>
+    [Fact]
+    public async Task PrintsLongTxtLinesWholeAcrossRowsAndPages()
+    {
+        var wide = string.Concat(Enumerable.Range(0, 55).Select(i => $"w{i:D3}"));
+        var crossing = string.Concat(Enumerable.Range(0, 600).Select(i => $"c{i:D4}"));
+        var lines = new List<string> { "short line", wide };
+        lines.AddRange(Enumerable.Range(1, 45).Select(i => $"row {i:D2}"));
+        lines.Add(crossing);
+        lines.Add("last");
+        var txt = Write("long-lines.txt", string.Join("\n", lines));
+        var job = Job(txt);
+        var before = PrintOutput.Existing();
+
+        await new PrintService().PrintQueueAsync(new List<PrintJob> { job }, await PdfPrinterAsync());
+
+        Assert.Equal(PrintJobStatus.Completed, job.Status);
+        var pdf = Assert.Single(PrintOutput.WaitForNew(before, 1));
+        Assert.Equal(2, PrintOutput.Pages(pdf));
+        var page1 = PrintOutput.PageText(pdf, 1);
+        Assert.StartsWith("short line", page1);
+        Assert.Equal(new[] { 0, CharsPerRow, 2 * CharsPerRow }, RowStarts(page1, wide));
+
+        var page2 = PrintOutput.PageText(pdf, 2);
+        var starts = RowStarts(page2, crossing);
+        Assert.NotEmpty(starts);
+        Assert.True(starts[0] > 0, "page 2 goes on in the middle of the line");
+        var rows = Enumerable.Range(starts[0] / CharsPerRow, (crossing.Length - 1) / CharsPerRow - starts[0] / CharsPerRow + 1);
+        Assert.Equal(rows.Select(row => row * CharsPerRow), starts);
+        Assert.EndsWith("last", page2.Trim());
+    }
+
+    /// <summary>
+    /// Where in <paramref name="line"/> each printed row of it begins.
+    /// </summary>
+    private static List<int> RowStarts(string pageText, string line) =>
+        pageText.Split('\n').Select(row => row.Trim()).Where(row => row.Length > 0)
+            .Select(row => line.IndexOf(row, StringComparison.Ordinal)).Where(index => index >= 0).ToList();
+
+    /// <summary>
     /// A minimal PDF of two blank Letter pages, with a correct cross-reference table.
     /// </summary>
     private static string TwoPagePdf()
