@@ -115,6 +115,58 @@ public class PrintServiceTests : IDisposable
         pageText.Split('\n').Select(row => row.Trim()).Where(row => row.Length > 0)
             .Select(row => line.IndexOf(row, StringComparison.Ordinal)).Where(index => index >= 0).ToList();
 
+    [Fact]
+    public async Task FailedJobsAreMarkedLoggedAndNotPrintedAgain()
+    {
+        var missing = Job(Path.Combine(_folder, "gone.pdf"));
+        var unsupported = Job(Write("data.xyz", "data"));
+        var word = Job(Write("letter.docx", "not opened: Word is absent here"));
+        var jobs = new List<PrintJob> { missing, unsupported, word };
+        var printer = await PdfPrinterAsync();
+        var service = new PrintService();
+        var before = PrintOutput.Existing();
+
+        await service.PrintQueueAsync(jobs, printer);
+
+        Assert.All(jobs, job => Assert.Equal(PrintJobStatus.Failed, job.Status));
+        Assert.Equal($"文件不存在：{missing.FilePath}", missing.ErrorMessage);
+        Assert.Equal("不支持的文件类型: .xyz", unsupported.ErrorMessage);
+        Assert.StartsWith("Word printing failed: ", word.ErrorMessage);
+        Assert.EndsWith("Please ensure Microsoft Word is installed.", word.ErrorMessage);
+
+        await service.PrintQueueAsync(jobs, printer);
+
+        Assert.All(jobs, job => Assert.Equal(PrintJobStatus.Failed, job.Status));
+        Assert.Empty(PrintOutput.Existing().Except(before));
+        var log = File.ReadAllText(Logger.GetLogFilePath());
+        Assert.Contains(missing.ErrorMessage!, log);
+        Assert.Contains(unsupported.ErrorMessage!, log);
+    }
+
+    [Fact]
+    public async Task StopPrintingFinishesTheCurrentJobAndCancelsTheNext()
+    {
+        var jobs = Enumerable.Range(1, 3).Select(i => Job(Write($"stop{i}.txt", $"job {i}"))).ToList();
+        var printer = await PdfPrinterAsync();
+        var service = new PrintService();
+
+        var run = service.PrintQueueAsync(jobs, printer);
+        while (jobs[0].Status == PrintJobStatus.Pending && !run.IsCompleted)
+        {
+            await Task.Delay(50);
+        }
+        Assert.True(service.IsPrinting);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => service.PrintQueueAsync(jobs, printer));
+        service.StopPrinting();
+        await run;
+
+        Assert.False(service.IsPrinting);
+        Assert.Equal(PrintJobStatus.Completed, jobs[0].Status);
+        Assert.Equal(PrintJobStatus.Failed, jobs[1].Status);
+        Assert.Equal("用户取消", jobs[1].ErrorMessage);
+        Assert.Equal(PrintJobStatus.Pending, jobs[2].Status);
+    }
+
     /// <summary>
     /// A minimal PDF of two blank Letter pages, with a correct cross-reference table.
     /// </summary>
