@@ -1,12 +1,13 @@
 #!/usr/bin/env bash
 # Stand-in for the printer: Debian's CUPS with the cups-pdf printer "PDF", which writes each print
-# job as a PDF into ~/PDF. Also installs libgdiplus (System.Drawing on Linux) and poppler-utils
-# (pdfinfo, pdftotext, used by the tests). Safe to run more than once.
+# job as a PDF into ~/PDF. Also installs libgdiplus (System.Drawing on Linux), fonts-wqy-microhei
+# (Chinese glyphs, which libgdiplus takes for any font that lacks them, as GDI+ does on Windows)
+# and poppler-utils (pdfinfo, pdftotext, used by the tests). Safe to run more than once.
 set -e
 SUDO=""
 [ "$(id -u)" -eq 0 ] || SUDO="sudo"
 
-packages="cups printer-driver-cups-pdf libgdiplus poppler-utils"
+packages="cups printer-driver-cups-pdf libgdiplus fonts-wqy-microhei poppler-utils"
 missing=""
 for p in $packages; do
     dpkg -s "$p" >/dev/null 2>&1 || missing="$missing $p"

@@ -36,6 +36,7 @@ public class PrintServiceTests : IDisposable
     public async Task PrintsTxtImageAndPdfInOrder()
     {
         var lines = Enumerable.Range(1, 100).Select(i => $"line {i:D3} of the text").ToList();
+        lines[0] = $"收据 第一行 {lines[0]}";
         var txt = Write("pages.txt", string.Join("\n", lines));
 
         var png = Path.Combine(_folder, "picture.png");
