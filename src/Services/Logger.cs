@@ -48,11 +48,18 @@ namespace BatchPrinter.Services
                         _logDirectory = Path.Combine(Directory.GetCurrentDirectory(), "Logs");
                     }
                     
-                    // Runs outside the try, so a failure to create the directory escapes the
-                    // getter.
-                    if (!Directory.Exists(_logDirectory))
+                    // A directory that cannot be created is not an error here: the writes in Log
+                    // then fail and are skipped.
+                    try
                     {
-                        Directory.CreateDirectory(_logDirectory);
+                        if (!Directory.Exists(_logDirectory))
+                        {
+                            Directory.CreateDirectory(_logDirectory);
+                        }
+                    }
+                    catch
+                    {
+                        // 日志目录无法创建时跳过日志
                     }
                 }
                 return _logDirectory;
