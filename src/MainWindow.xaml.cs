@@ -289,11 +289,21 @@ namespace BatchPrinter
                 var supportedExtensions = new[] { "*.pdf", "*.doc", "*.docx", "*.txt", "*.jpg", "*.jpeg", "*.png", "*.bmp", "*.gif", "*.tiff", "*.tif" };
                 var files = new List<string>();
 
-                foreach (var ext in supportedExtensions)
+                try
                 {
-                    // Searches every subfolder; an unreadable subfolder makes GetFiles throw and
-                    // nothing from this pick is queued.
-                    files.AddRange(System.IO.Directory.GetFiles(dialog.SelectedPath, ext, System.IO.SearchOption.AllDirectories));
+                    foreach (var ext in supportedExtensions)
+                    {
+                        // Searches every subfolder; an unreadable subfolder makes GetFiles throw and
+                        // nothing from this pick is queued.
+                        files.AddRange(System.IO.Directory.GetFiles(dialog.SelectedPath, ext, System.IO.SearchOption.AllDirectories));
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Logger.LogException("MainWindow.SelectFolder_Click", ex);
+                    MessageBox.Show($"Failed to read folder: {ex.Message}", "Error",
+                        MessageBoxButton.OK, MessageBoxImage.Error);
+                    return;
                 }
 
                 AddFilesToQueue(files.ToArray());

@@ -59,6 +59,9 @@ public class PrintService
     [DllImport("user32.dll", SetLastError = true, CharSet = CharSet.Auto)]
     private static extern IntPtr FindWindowEx(IntPtr hwndParent, IntPtr hwndChildAfter, string? lpszClass, string? lpszWindow);
 
+    [DllImport("user32.dll", SetLastError = true)]
+    private static extern uint GetWindowThreadProcessId(IntPtr hWnd, out uint lpdwProcessId);
+
     private const int SW_HIDE = 0;
     private const int SW_SHOW = 5;
 
@@ -88,6 +91,17 @@ public class PrintService
                     hwnd = FindWindow("#32770", null); // 对话框类名
                 }
                 
+                // Only a window of Word's own process is hidden; dialogs of other programs are left alone.
+                if (hwnd != IntPtr.Zero)
+                {
+                    GetWindowThreadProcessId(hwnd, out uint processId);
+                    using var owner = Process.GetProcessById((int)processId);
+                    if (!owner.ProcessName.Equals("WINWORD", StringComparison.OrdinalIgnoreCase))
+                    {
+                        hwnd = IntPtr.Zero;
+                    }
+                }
+
                 if (hwnd != IntPtr.Zero)
                 {
                     Logger.LogInfo($"找到打印对话框窗口，尝试隐藏 (尝试 {i + 1}/50)");
@@ -318,6 +332,7 @@ public class PrintService
             using (var document = PdfDocument.Load(filePath))
             {
                 var pageCount = document.PageCount;
+                var pageSizes = document.PageSizes;
                 Logger.LogState("PDF", "总页数", pageCount);
 
                 // 为每份创建新的 PrintDocument
@@ -363,12 +378,19 @@ public class PrintService
 
                                 Logger.LogInfo($"打印第 {currentPageIndex + 1}/{pageCount} 页");
 
+                                // The page is fitted into the paper with its own aspect ratio and
+                                // centred, as images are.
+                                var pageSize = pageSizes[currentPageIndex];
+                                var scale = Math.Min(e.PageBounds.Width / pageSize.Width, e.PageBounds.Height / pageSize.Height);
+                                var width = (int)(pageSize.Width * scale);
+                                var height = (int)(pageSize.Height * scale);
+
                                 // 渲染 PDF 页面为图片
-                                using (var image = document.Render(currentPageIndex, e.PageBounds.Width, e.PageBounds.Height, 96, 96, PdfRenderFlags.ForPrinting))
+                                using (var image = document.Render(currentPageIndex, width, height, 96, 96, PdfRenderFlags.ForPrinting))
                                 {
                                     if (image != null && e.Graphics != null)
                                     {
-                                        e.Graphics.DrawImage(image, e.PageBounds);
+                                        e.Graphics.DrawImage(image, (e.PageBounds.Width - width) / 2, (e.PageBounds.Height - height) / 2, width, height);
                                     }
                                 }
 
@@ -385,6 +407,8 @@ public class PrintService
                             {
                                 Logger.LogException("PrintPDFViaPdfiumViewer.PrintPage", ex);
                                 e.HasMorePages = false;
+                                // Print() then fails, so the job is not reported as printed.
+                                throw;
                             }
                         };
 
@@ -704,7 +728,8 @@ public class PrintService
                 var startInfo = new ProcessStartInfo
                 {
                     FileName = filePath,
-                    Verb = "print",
+                    Verb = "printto",
+                    Arguments = $"\"{printerName}\"",
                     CreateNoWindow = true,
                     WindowStyle = ProcessWindowStyle.Hidden,
                     UseShellExecute = true
@@ -716,8 +741,9 @@ public class PrintService
                 Logger.LogState("Process", "WindowStyle", startInfo.WindowStyle);
 
                 Logger.LogInfo("启动打印进程（会打开默认 PDF 查看器，但尝试隐藏窗口）");
+                // A viewer that is already running takes the file itself, and no process is returned.
                 process = Process.Start(startInfo);
-                Logger.LogState("Process", "进程ID", process.Id);
+                Logger.LogState("Process", "进程ID", process?.Id);
                 Logger.LogState("Process", "进程已启动", true);
 
                 // 尝试隐藏 PDF 查看器窗口
@@ -1418,7 +1444,12 @@ public class PrintService
                             }
                             else
                             {
-                                Logger.LogWarning("未找到 ActivePrinter 属性，将使用默认打印机");
+                                // Word's late-bound COM type exposes no properties to reflection,
+                                // so ActivePrinter is set through IDispatch.
+                                wordType.InvokeMember("ActivePrinter",
+                                    System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.SetProperty,
+                                    null, wordApp, new object[] { printerName });
+                                Logger.LogInfo("通过 InvokeMember 设置 ActivePrinter");
                             }
                         }
                         catch (Exception ex)
@@ -1495,6 +1526,13 @@ public class PrintService
                                 closeMethod.Invoke(document, null);
                             }
                         }
+                        else
+                        {
+                            // 后期绑定的 COM 对象无法通过反射找到 Close，改用 InvokeMember（不保存更改）
+                            docType.InvokeMember("Close",
+                                System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.InvokeMethod,
+                                null, document, new object[] { false });
+                        }
                     }
                     
                     if (wordApp != null)
@@ -1514,6 +1552,13 @@ public class PrintService
                             {
                                 quitMethod.Invoke(wordApp, null);
                             }
+                        }
+                        else
+                        {
+                            // 同上，改用 InvokeMember 退出 Word（不保存更改）
+                            wordType.InvokeMember("Quit",
+                                System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.InvokeMethod,
+                                null, wordApp, new object[] { false });
                         }
                         // 释放 COM 对象
                         System.Runtime.InteropServices.Marshal.ReleaseComObject(wordApp);
@@ -1631,7 +1676,7 @@ public class PrintService
                         int currentLineIndex = 0;
                         // Where the current line goes on when a page filled in the middle of it.
                         int currentCharIndex = 0;
-                        var font = new Font("Courier New", 10);
+                        using var font = new Font("Courier New", 10);
                         float lineHeight = font.GetHeight();
                         float margin = 50;
                         

@@ -1,6 +1,8 @@
 // Stand-in for the PdfiumViewer package (not served here): only the members BatchPrinter calls.
 // It hands on to the served Docnet.Core, which wraps PDFium.
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
@@ -24,12 +26,24 @@ public sealed class PdfDocument : IDisposable
     private PdfDocument(string path)
     {
         _path = path;
-        _reader = DocLib.Instance.GetDocReader(path, new PageDimensions(1, 1));
+        // A scaling factor of 1 gives page sizes in points.
+        _reader = DocLib.Instance.GetDocReader(path, new PageDimensions(1.0));
     }
 
     public static PdfDocument Load(string path) => new PdfDocument(path);
 
     public int PageCount => _reader.GetPageCount();
+
+    /// <summary>
+    /// Each page's size in points.
+    /// </summary>
+    public IList<SizeF> PageSizes => Enumerable.Range(0, PageCount).Select(PageSize).ToList();
+
+    private SizeF PageSize(int page)
+    {
+        using var pageReader = _reader.GetPageReader(page);
+        return new SizeF(pageReader.GetPageWidth(), pageReader.GetPageHeight());
+    }
 
     /// <summary>
     /// Renders the page scaled to fit width x height, keeping its aspect ratio.

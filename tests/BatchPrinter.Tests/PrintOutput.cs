@@ -37,6 +37,15 @@ internal static class PrintOutput
     public static string PageText(string pdf, int page) =>
         Run("pdftotext", "-f", page.ToString(), "-l", page.ToString(), pdf, "-");
 
+    /// <summary>
+    /// Each image in the PDF (and each image's mask) with its resolution across and down, as
+    /// pdfimages lists them.
+    /// </summary>
+    public static List<(string Type, int X, int Y)> ImageResolutions(string pdf) =>
+        Run("pdfimages", "-list", pdf).Split('\n').Skip(2)
+            .Select(row => row.Split(' ', StringSplitOptions.RemoveEmptyEntries)).Where(columns => columns.Length > 13)
+            .Select(columns => (columns[2], int.Parse(columns[12]), int.Parse(columns[13]))).ToList();
+
     private static int JobNumber(string pdf) =>
         int.Parse(Regex.Match(Path.GetFileName(pdf), @"job_(\d+)").Groups[1].Value);
 

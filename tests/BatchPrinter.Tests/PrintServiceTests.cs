@@ -63,6 +63,11 @@ public class PrintServiceTests : IDisposable
         Assert.Contains(lines[^1], PrintOutput.PageText(printed[0], 2));
         Assert.Equal(1, PrintOutput.Pages(printed[1]));
         Assert.Equal(2, PrintOutput.Pages(printed[2]));
+        // The Letter and landscape pages keep their aspect ratio on A4: each is drawn with equal
+        // resolution across and down.
+        var resolutions = PrintOutput.ImageResolutions(printed[2]);
+        Assert.Equal(2, resolutions.Count(resolution => resolution.Type == "image"));
+        Assert.All(resolutions, resolution => Assert.Equal(resolution.X, resolution.Y));
     }
 
     /// <summary>
@@ -169,7 +174,8 @@ public class PrintServiceTests : IDisposable
     }
 
     /// <summary>
-    /// A minimal PDF of two blank Letter pages, with a correct cross-reference table.
+    /// A minimal PDF of two blank Letter pages, the second landscape, with a correct cross-reference
+    /// table.
     /// </summary>
     private static string TwoPagePdf()
     {
@@ -178,7 +184,7 @@ public class PrintServiceTests : IDisposable
             "<< /Type /Catalog /Pages 2 0 R >>",
             "<< /Type /Pages /Kids [3 0 R 4 0 R] /Count 2 >>",
             "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] >>",
-            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] >>"
+            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 792 612] >>"
         };
         var pdf = new StringBuilder("%PDF-1.4\n");
         var offsets = new List<int>();
