@@ -49,7 +49,7 @@ public class PrintService
     [DllImport("winspool.drv", CharSet = CharSet.Auto, SetLastError = true)]
     private static extern bool GetJob(IntPtr hPrinter, int JobId, int Level, IntPtr pJob, int cbBuf, out int pcbNeeded);
 
-    // 方法 2: 隐藏打印进程窗口
+    // 隐藏打印进程窗口
     [DllImport("user32.dll", SetLastError = true)]
     private static extern IntPtr FindWindow(string? lpClassName, string? lpWindowName);
 
@@ -279,9 +279,9 @@ public class PrintService
         {
             try
             {
-                // 方案 1: PdfiumViewer 渲染为图片再打印（静默打印）
-                Logger.LogInfo("尝试使用 PdfiumViewer 渲染 PDF 并打印（方案1 - 推荐）");
-                Logger.LogDecision("PrintPDFAsync", "使用 PdfiumViewer", true, "Gemini 推荐方案 - 静默打印");
+                // PdfiumViewer 渲染为图片再打印（静默打印）
+                Logger.LogInfo("尝试使用 PdfiumViewer 渲染 PDF 并打印");
+                Logger.LogDecision("PrintPDFAsync", "使用 PdfiumViewer", true, "静默打印");
                 // The order is fixed: render through PdfiumViewer first, then fall back to the
                 // shell's print verb only if that returns false or throws.
                 if (PrintPDFViaPdfiumViewer(filePath, printerName, copies, duplex))
@@ -1208,7 +1208,7 @@ public class PrintService
             
             try
             {
-                Logger.LogInfo("使用 Microsoft Office Interop Word 打印（方案2）");
+                Logger.LogInfo("使用 Microsoft Office Interop Word 打印");
                 Logger.LogInfo("注意：需要安装 Microsoft Word");
                 
                 // 获取或创建 Word 应用程序实例
@@ -1461,7 +1461,7 @@ public class PrintService
                         // 参数：Background=false（阻塞直到打印完成）
                         Logger.LogInfo($"使用 InvokeMember 调用 Document.PrintOut 方法");
                         Logger.LogInfo("设置 Background = false（等待打印完成）");
-                        // 方法 2: 隐藏打印进程对话框（后台任务）
+                        // 隐藏打印进程对话框（后台任务）
                         Task.Run(() => HidePrintDialog());
                         
                         docType.InvokeMember("PrintOut",
