@@ -263,7 +263,7 @@ public class PrintService
             job.Status = PrintJobStatus.Failed;
             job.ErrorMessage = ex.Message;
             Logger.LogState("PrintJob", "状态", PrintJobStatus.Failed);
-            Logger.LogException($"PrintJobAsync", ex);
+            Logger.LogException("PrintJobAsync", ex);
         }
     }
 
@@ -400,7 +400,7 @@ public class PrintService
 
                                 if (e.HasMorePages)
                                 {
-                                    Logger.LogDebug($"还有更多页面需要打印");
+                                    Logger.LogDebug("还有更多页面需要打印");
                                 }
                             }
                             catch (Exception ex)
@@ -604,7 +604,7 @@ public class PrintService
                 // 多份之间等待
                 if (copy < copies - 1)
                 {
-                    Logger.LogDebug($"多份打印之间等待 1000ms");
+                    Logger.LogDebug("多份打印之间等待 1000ms");
                     System.Threading.Thread.Sleep(1000);
                 }
             }
@@ -700,7 +700,7 @@ public class PrintService
             // 多份之间等待
             if (copy < copies - 1)
             {
-                Logger.LogDebug($"多份打印之间等待 500ms");
+                Logger.LogDebug("多份打印之间等待 500ms");
                 System.Threading.Thread.Sleep(500);
             }
         }
@@ -1073,7 +1073,7 @@ public class PrintService
             // second call fills a buffer of exactly that size.
             if (GetJob(hPrinter, jobId, 1, IntPtr.Zero, 0, out needed))
             {
-                Logger.LogInfo($"可以获取作业信息");
+                Logger.LogInfo("可以获取作业信息");
                 if (needed > 0)
                 {
                     IntPtr buffer = Marshal.AllocHGlobal(needed);
@@ -1226,7 +1226,7 @@ public class PrintService
                 catch (Exception ex)
                 {
                     Logger.LogError($"无法加载 Microsoft Word COM 类型: {ex.Message}");
-                    throw new Exception($"Microsoft Word 未安装或未正确注册。请安装 Microsoft Word 后再试。", ex);
+                    throw new Exception("Microsoft Word 未安装或未正确注册。请安装 Microsoft Word 后再试。", ex);
                 }
                 
                 Logger.LogInfo("创建 Word Application 实例");
@@ -1334,7 +1334,7 @@ public class PrintService
                             {
                                 Logger.LogInfo($"  属性: {prop.Name} (类型: {prop.PropertyType.Name})");
                             }
-                            throw new Exception($"无法找到 Documents 属性。请确保 Microsoft Word 已正确安装。", ex2);
+                            throw new Exception("无法找到 Documents 属性。请确保 Microsoft Word 已正确安装。", ex2);
                         }
                     }
                 }
@@ -1459,7 +1459,7 @@ public class PrintService
                         
                         // 使用 Document.PrintOut() 打印（静默打印，无对话框）
                         // 参数：Background=false（阻塞直到打印完成）
-                        Logger.LogInfo($"使用 InvokeMember 调用 Document.PrintOut 方法");
+                        Logger.LogInfo("使用 InvokeMember 调用 Document.PrintOut 方法");
                         Logger.LogInfo("设置 Background = false（等待打印完成）");
                         // 隐藏打印进程对话框（后台任务）
                         Task.Run(() => HidePrintDialog());
@@ -1802,12 +1802,11 @@ public class PrintService
                             
                             // The handler reads the shared image. It must not be disposed until
                             // Print() has returned.
-                            var imageCopy = image; // 闭包变量
                             printDocument.PrintPage += (sender, e) =>
                             {
                             var graphics = e.Graphics;
                             var pageBounds = e.PageBounds;
-                            var imageSize = imageCopy.Size;
+                            var imageSize = image.Size;
                             
                             // 计算缩放比例以适应页面
                             var scaleX = (float)pageBounds.Width / imageSize.Width;
@@ -1823,7 +1822,7 @@ public class PrintService
                             var x = (pageBounds.Width - scaledWidth) / 2;
                             var y = (pageBounds.Height - scaledHeight) / 2;
                             
-                            graphics.DrawImage(imageCopy, x, y, scaledWidth, scaledHeight);
+                            graphics.DrawImage(image, x, y, scaledWidth, scaledHeight);
                             // An image always fills exactly one page.
                             e.HasMorePages = false;
                                 };

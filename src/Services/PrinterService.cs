@@ -36,10 +36,6 @@ namespace BatchPrinter.Services
                         // 获取打印机状态
                         try
                         {
-                            // The settings object is never read; only GetPrinterStatus determines
-                            // the status.
-                            var settings = new PrinterSettings();
-                            settings.PrinterName = printerName;
                             printerInfo.Status = GetPrinterStatus(printerName);
                         }
                         catch
