@@ -453,8 +453,8 @@ public class PrintService
             Logger.LogInfo("步骤1：打开打印机");
             if (!OpenPrinter(printerName, out hPrinter, IntPtr.Zero))
             {
-                int error1 = Marshal.GetLastWin32Error();
-                Logger.LogError($"OpenPrinter 失败，错误代码: {error1}");
+                int error = Marshal.GetLastWin32Error();
+                Logger.LogError($"OpenPrinter 失败，错误代码: {error}");
                 return false;
             }
             Logger.LogInfo($"打印机已打开，句柄: {hPrinter}");
@@ -500,8 +500,8 @@ public class PrintService
                     }
                     else
                     {
-                        int error2 = Marshal.GetLastWin32Error();
-                        Logger.LogWarning($"StartDocPrinter 失败（数据类型: {dataType}），错误代码: {error2}");
+                        int error = Marshal.GetLastWin32Error();
+                        Logger.LogWarning($"StartDocPrinter 失败（数据类型: {dataType}），错误代码: {error}");
                     }
                 }
                 
@@ -516,8 +516,8 @@ public class PrintService
                     Logger.LogInfo("步骤3：开始页面");
                     if (!StartPagePrinter(hPrinter))
                     {
-                        int error3 = Marshal.GetLastWin32Error();
-                        Logger.LogError($"StartPagePrinter 失败，错误代码: {error3}");
+                        int error = Marshal.GetLastWin32Error();
+                        Logger.LogError($"StartPagePrinter 失败，错误代码: {error}");
                         // The document was started, so it is ended before returning. Otherwise the
                         // printer handle would be left holding an open job.
                         EndDocPrinter(hPrinter);
@@ -537,8 +537,8 @@ public class PrintService
                             int written;
                             if (!WritePrinter(hPrinter, pBuf, fileBytes.Length, out written))
                             {
-                                int error4 = Marshal.GetLastWin32Error();
-                                Logger.LogError($"WritePrinter 失败，错误代码: {error4}");
+                                int error = Marshal.GetLastWin32Error();
+                                Logger.LogError($"WritePrinter 失败，错误代码: {error}");
                                 return false;
                             }
                             Logger.LogState("WritePrinter", "已写入字节数", written);
@@ -559,8 +559,8 @@ public class PrintService
                         Logger.LogInfo("步骤5：结束页面");
                         if (!EndPagePrinter(hPrinter))
                         {
-                            int error5 = Marshal.GetLastWin32Error();
-                            Logger.LogError($"EndPagePrinter 失败，错误代码: {error5}");
+                            int error = Marshal.GetLastWin32Error();
+                            Logger.LogError($"EndPagePrinter 失败，错误代码: {error}");
                             return false;
                         }
                         Logger.LogInfo("页面已结束");
@@ -578,8 +578,8 @@ public class PrintService
                     // StartDocPrinter.
                     if (!EndDocPrinter(hPrinter))
                     {
-                        int error6 = Marshal.GetLastWin32Error();
-                        Logger.LogError($"EndDocPrinter 失败，错误代码: {error6}");
+                        int error = Marshal.GetLastWin32Error();
+                        Logger.LogError($"EndDocPrinter 失败，错误代码: {error}");
                         return false;
                     }
                     Logger.LogInfo($"文档已结束，打印任务已提交（作业ID: {jobId}）");
@@ -630,12 +630,12 @@ public class PrintService
         }
     }
 
-    private bool PrintPDFViaWindowsAPI(string filePath, string printerName, int copies)
+    private bool PrintPDFViaPowerShell(string filePath, string printerName, int copies)
     {
         Logger.LogInfo("尝试使用 PowerShell PrintTo 方法");
-        Logger.LogState("PrintPDFViaWindowsAPI", "文件路径", filePath);
-        Logger.LogState("PrintPDFViaWindowsAPI", "打印机", printerName);
-        Logger.LogState("PrintPDFViaWindowsAPI", "份数", copies);
+        Logger.LogState("PrintPDFViaPowerShell", "文件路径", filePath);
+        Logger.LogState("PrintPDFViaPowerShell", "打印机", printerName);
+        Logger.LogState("PrintPDFViaPowerShell", "份数", copies);
         
         // 为每份单独打印
         for (int copy = 0; copy < copies; copy++)
@@ -693,7 +693,7 @@ public class PrintService
             }
             catch (Exception ex)
             {
-                Logger.LogException("PrintPDFViaWindowsAPI.PowerShell", ex);
+                Logger.LogException("PrintPDFViaPowerShell.PowerShell", ex);
                 return false;
             }
             
