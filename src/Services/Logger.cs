@@ -79,8 +79,8 @@ namespace BatchPrinter.Services
         /// </summary>
         static Logger()
         {
-            // Forces directory resolution when the class is first used. An exception here becomes
-            // TypeInitializationException on every later Logger call.
+            // Forces directory resolution when the class is first used. LogDirectory catches its own
+            // failures, so none escapes into a TypeInitializationException.
             _ = LogDirectory;
         }
 
